@@ -156,6 +156,6 @@ namespace Yjasl
             }).Start();
         }
 
-        public void DebugAll(int vm, string filename) => File.WriteAllLines(filename, new string[] { string.Join(" ", VM[vm].Code), string.Join(Environment.NewLine, VM[vm].Namespaces[0]) });
+        public void DebugAll(int vm, string filename) => File.WriteAllLines(filename, new[] { string.Join(" ", VM[vm].Code), string.Join(Environment.NewLine, VM[vm].Namespaces[0]) });
     }
 }
